@@ -1,0 +1,15 @@
+namespace RUCS2017DatasourceAFAS
+{
+    /// <summary>
+    /// Settings deserialized from the datasource JSON; both values are required and checked when
+    /// the datasource is initialized.
+    /// </summary>
+    public class TAFASDatasourceSettings
+    {
+        public string ParticipantNumber { get; set; }
+        /// <summary>
+        /// Sent ASCII-encoded and Base64-wrapped as the AfasToken authorization header.
+        /// </summary>
+        public string TokenXml { get; set; }
+    }
+}

@@ -11,5 +11,10 @@ namespace RUCS2017DatasourceAFAS
         /// Sent ASCII-encoded and Base64-wrapped as the AfasToken authorization header.
         /// </summary>
         public string TokenXml { get; set; }
+        /// <summary>
+        /// Optional REST base URL, ending with a slash; when set it is used instead of the one built
+        /// from ParticipantNumber.
+        /// </summary>
+        public string ProfitServicesUrl { get; set; }
     }
 }

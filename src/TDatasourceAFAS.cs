@@ -251,6 +251,11 @@ namespace RUCS2017DatasourceAFAS
             // screen-pop URL; both end with a slash so paths can be appended directly.
             mProfitServicesUrl = string.Format("https://{0}.rest.afas.online/profitrestservices/", mSettings.ParticipantNumber);
             mScreenpopUrl = string.Format("https://{0}.afasinsite.nl/", mSettings.ParticipantNumber);
+            if (!string.IsNullOrEmpty(mSettings.ProfitServicesUrl))
+            {
+                // A configured REST base URL replaces the built one.
+                mProfitServicesUrl = mSettings.ProfitServicesUrl;
+            }
 
             GetConnectorId();
 

@@ -18,12 +18,14 @@ namespace AFASProfitServices
         private readonly HttpListener mListener = new HttpListener();
         private readonly JObject mData;
         private readonly string mBasePath;
+        private readonly string mAuthorization;
 
         public TAFASProfitServer(string aDataFile, string aPrefix)
         {
             mData = JObject.Parse(File.ReadAllText(aDataFile));
             mListener.Prefixes.Add(aPrefix);
             mBasePath = new Uri(aPrefix).AbsolutePath;
+            mAuthorization = "AfasToken " + Convert.ToBase64String(Encoding.ASCII.GetBytes((string)mData["TokenXml"]));
         }
 
         public static void Main(string[] aArgs)
@@ -67,11 +69,10 @@ namespace AFASProfitServices
         {
             HttpListenerRequest request = aContext.Request;
             string path = request.Url.AbsolutePath.Substring(mBasePath.Length);
-            string token = "AfasToken " + Convert.ToBase64String(Encoding.ASCII.GetBytes((string)mData["TokenXml"]));
             JObject connectors = (JObject)mData["Connectors"];
             JObject body = null;
             int status = 200;
-            if (request.Headers["Authorization"] != token)
+            if (request.Headers["Authorization"] != mAuthorization)
             {
                 status = 401;
             }
